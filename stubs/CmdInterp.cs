@@ -42,17 +42,15 @@ namespace PRIRORA.CmdInterp {
 		}
 	}
 
+	/// <summary>
+	/// An argument of a command, filled by name. Its help text is not shown by this stand-in.
+	/// </summary>
 	public class OptionalArgument {
 		public OptionalArgument(string name, string help) {
 			Name = name;
-			Help = help;
 		}
 
 		public string Name {
-			get;
-		}
-
-		public string Help {
 			get;
 		}
 	}
