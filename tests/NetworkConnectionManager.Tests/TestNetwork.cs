@@ -21,6 +21,9 @@ namespace PRIRORA.NetworkConnectionManagerLib.Tests {
 		static TestNetwork() {
 			Environment.SetEnvironmentVariable("PRIRORA_NETWORK_DATABASE", s_path);
 			Environment.SetEnvironmentVariable("PRIRORA_MAIN_IP_ADDRESS", null);
+			// Under Mono a callback that expects a reply holds its pool thread until it times out
+			// (see the README), so the pool starts with room for them.
+			ThreadPool.SetMinThreads(64, 64);
 		}
 
 		/// <summary>
