@@ -57,6 +57,7 @@ namespace PRIRORA.NetworkConnectionManagerLib
         private NetworkComponentType? m_surfaceIdMaster;
         private SurfaceId? m_surfaceIdFromSurfaceIdMaster;
         private bool m_surfaceIdFromSurfaceIdMasterValid;
+        private int m_surfaceIdFromSurfaceIdMasterGeneration;
         private readonly object m_surfaceIdMasterCacheLock;
 
         private Task m_surfaceIdNotificationTask;
@@ -483,6 +484,8 @@ namespace PRIRORA.NetworkConnectionManagerLib
                     }
                     return connectionServiceClient;
                 }
+
+                connectionServiceClient.Close();
             }
 
             return null;
@@ -1066,6 +1069,7 @@ namespace PRIRORA.NetworkConnectionManagerLib
                 {
                     m_surfaceIdFromSurfaceIdMasterValid = false;
                     m_surfaceIdFromSurfaceIdMaster = null;
+                    m_surfaceIdFromSurfaceIdMasterGeneration++;
 
                     s_trace.TraceEvent(System.Diagnostics.TraceEventType.Information,
                     0,
@@ -1443,19 +1447,22 @@ namespace PRIRORA.NetworkConnectionManagerLib
         /// <summary>
         /// A valid cache, including a cached null, is returned without contacting the master. The
         /// cache is filled only after a successful call and is invalidated only by a master
-        /// notification. Failures return null and leave the cache invalid, so the next call tries
-        /// the master again.
+        /// notification; an answer asked for before a notification is not stored. Failures return
+        /// null and leave the cache invalid, so the next call tries the master again.
         /// </summary>
         private SurfaceId? ContactMasterAndGetSurfaceId(NetworkComponentType masterComponentType)
         {
             try
             {
+                int generation;
                 lock (m_surfaceIdMasterCacheLock)
                 {
                     if (m_surfaceIdFromSurfaceIdMasterValid)
                     {
                         return m_surfaceIdFromSurfaceIdMaster;
                     }
+
+                    generation = m_surfaceIdFromSurfaceIdMasterGeneration;
                 }
 
                 var client = GetCommunicationClientForComponent(masterComponentType);
@@ -1476,6 +1483,11 @@ namespace PRIRORA.NetworkConnectionManagerLib
 
                                 lock (m_surfaceIdMasterCacheLock)
                                 {
+                                    if (generation != m_surfaceIdFromSurfaceIdMasterGeneration)
+                                    {
+                                        return surfaceId;
+                                    }
+
                                     m_surfaceIdFromSurfaceIdMasterValid = true;
                                     m_surfaceIdFromSurfaceIdMaster = surfaceId;
 
