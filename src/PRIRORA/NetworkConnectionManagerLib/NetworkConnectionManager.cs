@@ -691,12 +691,12 @@ namespace PRIRORA.NetworkConnectionManagerLib
                 0,
                 "GetEndpointForComponentAndService: (Component {0} Service {1}) Authenticate {2}", componentType, serviceType, authenticate);
 
-            HashSet<string> servicesWhichUseMaster;
+            HashSet<string> servicesWhichIgnoreMasterOrMachine;
             lock (m_servicesWhichIgnoreMasterOrMachine)
             {
-                m_servicesWhichIgnoreMasterOrMachine.TryGetValue(componentType, out servicesWhichUseMaster);
+                m_servicesWhichIgnoreMasterOrMachine.TryGetValue(componentType, out servicesWhichIgnoreMasterOrMachine);
             }
-            var ignoreMasterAndMachine = servicesWhichUseMaster != null && servicesWhichUseMaster.Contains(serviceType);
+            var ignoreMasterAndMachine = servicesWhichIgnoreMasterOrMachine != null && servicesWhichIgnoreMasterOrMachine.Contains(serviceType);
             if (ignoreMasterAndMachine)
             {
                 s_trace.TraceEvent(System.Diagnostics.TraceEventType.Verbose,
@@ -980,7 +980,7 @@ namespace PRIRORA.NetworkConnectionManagerLib
             {
                 if (Enum.TryParse(changedNetworkComponentType, false, out NetworkComponentType changedType))
                 {
-                    var changedTypeIsMaster = false;
+                    var callerIsMasterOfChangedType = false;
                     lock (m_masters)
                     {
                         if (m_masters.ContainsKey(changedType))
@@ -989,13 +989,13 @@ namespace PRIRORA.NetworkConnectionManagerLib
                             {
                                 if (m_masters[changedType].Value == callerType)
                                 {
-                                    changedTypeIsMaster = true;
+                                    callerIsMasterOfChangedType = true;
                                 }
                             }
                         }
                     }
 
-                    if (changedTypeIsMaster)
+                    if (callerIsMasterOfChangedType)
                     {
                         s_trace.TraceEvent(System.Diagnostics.TraceEventType.Information,
                             0,
@@ -1044,7 +1044,7 @@ namespace PRIRORA.NetworkConnectionManagerLib
                     {
                         // ContinueWith runs the next handler even if the previous task faulted, so
                         // one failure does not stop the chain.
-                        m_surfaceIdNotificationTask = m_surfaceIdNotificationTask.ContinueWith(ascendant => SurfaceIdForComponentChangedNotificationTask(callerNetworkComponentType, surfaceId));
+                        m_surfaceIdNotificationTask = m_surfaceIdNotificationTask.ContinueWith(antecedent => SurfaceIdForComponentChangedNotificationTask(callerNetworkComponentType, surfaceId));
                     }
                 }
             }
